@@ -45,7 +45,7 @@ namespace WraeclastKitSetup {
             Check(Rejects(() => Paths.CheckTarget(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))), "LOCALAPPDATA rejected");
             Check(Rejects(() => Paths.CheckTarget(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WraeclastKit", "x"))), "data folder rejected");
             Check(Rejects(() => Paths.CheckTarget("relative\\path")), "relative path rejected");
-            Check(Paths.UninstallExe(Paths.DefaultTarget).EndsWith("\\Programs\\WraeclastKit-Uninstall\\Uninstall.exe"), "uninstaller beside the install folder");
+            Check(Paths.UninstallExe(Paths.DefaultTarget).EndsWith("\\Programs\\WraeclastKit-Uninstall\\Uninstall.exe".Replace('\\', Path.DirectorySeparatorChar)), "uninstaller beside the install folder");
 
             // 64 characters is the length of a hex-encoded SHA-256 digest.
             string hash = new string('a', 64);
