@@ -44,11 +44,8 @@ namespace WraeclastKitSetup {
             try {
                 var serializer = new JavaScriptSerializer();
                 var envelope = serializer.DeserializeObject(json) as Dictionary<string, object>;
-                object text;
-                if (envelope == null || !envelope.TryGetValue("payload", out text) || !(text is string)) throw bad;
-                payload = serializer.DeserializeObject((string)text) as Dictionary<string, object>;
-            } catch (SetupException) {
-                throw;
+                string text = envelope == null ? null : Field(envelope, "payload") as string;
+                payload = text == null ? null : serializer.DeserializeObject(text) as Dictionary<string, object>;
             } catch (Exception) {
                 throw bad;
             }

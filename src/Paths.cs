@@ -66,7 +66,7 @@ namespace WraeclastKitSetup {
             // On Windows a rooted path may still lack its drive ("\x") or its root ("C:x").
             string root = Path.IsPathRooted(path) ? Path.GetPathRoot(path) : "";
             if (root == "" || (Path.DirectorySeparatorChar == '\\' && !root.StartsWith(@"\\") && !(root.Length == 3 && root[1] == ':')))
-                throw new SetupException(Localizer.Localize("Укажи полный путь к папке, например ", "Give the full path of the folder, for example ") + DefaultTarget);
+                throw new SetupException(Localizer.Localize("Укажи полный путь к папке, например ", "Give the full path of the folder, for example ") + DefaultTarget + ".");
             string full;
             try { full = Full(path); }
             catch (Exception) {
