@@ -13,7 +13,7 @@ To make setup reach it unchanged, it adds "127.0.0.1 downloads.example" to /etc/
 makes a self-signed certificate for downloads.example once (stubs/out/, not in git) and has Mono trust
 it machine-wide with cert-sync. Both need root.
 """
-import argparse, hashlib, http.server, json, os, ssl, subprocess, sys, zipfile
+import argparse, hashlib, http.server, json, os, secrets, ssl, subprocess, sys, zipfile
 
 HOST = "downloads.example"
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -61,8 +61,9 @@ def prepare_machine():
     cert, key = os.path.join(OUT, "cert.pem"), os.path.join(OUT, "key.pem")
     if not os.path.exists(cert):
         os.makedirs(OUT, exist_ok=True)
+        # Mono looks a trusted certificate up by its subject, so each one made gets a subject of its own.
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=" + HOST, "-addext", "subjectAltName=DNS:" + HOST,
+                        "-subj", "/O=stand-in %s/CN=%s" % (secrets.token_hex(4), HOST), "-addext", "subjectAltName=DNS:" + HOST,
                         "-keyout", key, "-out", cert], check=True, capture_output=True)
         subprocess.run(["cert-sync", "--quiet", cert], check=True)
     return cert, key
