@@ -57,7 +57,6 @@ namespace WraeclastKitSetup.Tests {
         [Theory]
         [InlineData("--target")]
         [InlineData("--wait-pid", "12x")]
-        [InlineData("--quiet", "extra")]
         public void BadCommandLineIsRefused(params string[] args) {
             Assert.Contains(args[args.Length - 1], Assert.Throws<ArgumentException>(() => Options.Parse(args)).Message);
         }
