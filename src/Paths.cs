@@ -113,7 +113,7 @@ namespace WraeclastKitSetup {
         static void DeleteTreeOnce(string dir) {
             if (!Directory.Exists(dir)) return;
             if (!IsLink(dir))
-                foreach (string entry in Directory.EnumerateFileSystemEntries(dir)) {
+                foreach (string entry in Directory.GetFileSystemEntries(dir)) {
                     if (Directory.Exists(entry)) { DeleteTreeOnce(entry); continue; }
                     if (!IsLink(entry)) File.SetAttributes(entry, FileAttributes.Normal);
                     File.Delete(entry);
