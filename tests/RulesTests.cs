@@ -54,6 +54,23 @@ namespace WraeclastKitSetup.Tests {
             }
         }
 
+        [Fact]
+        public void PreviousInstallThatCannotBeMovedBackIsKept() {
+            using (var box = new Sandbox()) {
+                // A mount point can't be renamed, as a folder in use can't be on Windows.
+                string old = Path.Combine(Path.GetDirectoryName(box.Target), ".WraeclastKit-setup-0123456789ab-old");
+                Directory.CreateDirectory(old);
+                Assert.Equal(0, box.Run("mount", "-t", "tmpfs", "none", old).Code);
+                try {
+                    File.WriteAllText(Path.Combine(old, "WraeclastKit.exe"), "kit 1.2.2");
+                    new InstallJob { Target = box.Target, LocalZip = box.Zip("r.zip", Sandbox.KitFiles()), Shortcuts = false, Register = false }.Run(CancellationToken.None);
+                    Assert.Equal("kit 1.2.2", File.ReadAllText(Path.Combine(old, "WraeclastKit.exe")));
+                } finally {
+                    box.Run("umount", old);
+                }
+            }
+        }
+
         [Theory]
         [InlineData("--target")]
         [InlineData("--wait-pid", "12x")]
