@@ -229,7 +229,7 @@ namespace WraeclastKitSetup {
             secondary.Enabled = true;
             // Reads Cancel while busy or before a success, and Close after one.
             secondary.Text = value || !done ? Localizer.Localize("Отмена", "Cancel") : Localizer.Localize("Закрыть", "Close");
-            UseWaitCursor = false;
+            UseWaitCursor = value;
         }
 
         void OnPrimary() {
