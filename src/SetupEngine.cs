@@ -339,7 +339,7 @@ namespace WraeclastKitSetup
                     System.Globalization.CultureInfo.CurrentCulture,
                     Localizer.Localize("Не хватает места на диске {0}: нужно ещё {1:N0} МБ. Освободи место и нажми «Повторить».",
                         "Not enough space on drive {0}: {1:N0} MB more needed. Free some space and press Retry."),
-                    System.IO.Path.GetPathRoot(Paths.Full(folder)), (needed - free) / 1048576 + 1), true);
+                    System.IO.Path.GetPathRoot(Paths.Full(folder)), (needed - free) / Const.Mb + 1), true);
         }
 
         /// <summary>
@@ -386,7 +386,7 @@ namespace WraeclastKitSetup
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             long total = 0;
             int longest = 0;
-            if (zip.Entries.Count > 30000) throw bad;
+            if (zip.Entries.Count > Const.MaxFiles) throw bad;
             foreach (System.IO.Compression.ZipArchiveEntry e in zip.Entries)
             {
                 string full = e.FullName;
@@ -404,7 +404,7 @@ namespace WraeclastKitSetup
                 longest = Math.Max(longest, rel.Length);
             }
             // Declared uncompressed total is capped at 2 GiB.
-            if (total > 2L * 1024 * 1024 * 1024) throw bad;
+            if (total > Const.MaxUnpacked) throw bad;
             if (!entries.ContainsKey("WraeclastKit.exe") || !entries.ContainsKey("sha256.json") ||
                 !entries.ContainsKey("_internal/data/app-version.json"))
                 throw bad;

@@ -24,7 +24,7 @@ namespace WraeclastKitSetup {
 
         public static string FormatMegabytes(long bytes) {
             // Rounds to whole MB with current-culture grouping, e.g. 5,767,168 bytes gives "6".
-            return (bytes / 1048576.0).ToString("N0", System.Globalization.CultureInfo.CurrentCulture);
+            return (bytes / (double)Const.Mb).ToString("N0", System.Globalization.CultureInfo.CurrentCulture);
         }
     }
 
@@ -201,7 +201,7 @@ namespace WraeclastKitSetup {
                     // 35. Math.Max keeps a zero total from dividing by zero.
                     percent = (int)(70 * done / Math.Max(total, 1));
                     text = string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                        Localizer.Localize("Скачивание: {0} из {1} МБ · {2:N1} МБ/с", "Downloading: {0} of {1} MB · {2:N1} MB/s"), Ui.FormatMegabytes(done), Ui.FormatMegabytes(total), speed / 1048576.0);
+                        Localizer.Localize("Скачивание: {0} из {1} МБ · {2:N1} МБ/с", "Downloading: {0} of {1} MB · {2:N1} MB/s"), Ui.FormatMegabytes(done), Ui.FormatMegabytes(total), speed / Const.Mb);
                     break;
                 case Phase.Extract:
                     // Halfway through an online extract gives 70 + 14 = 84.
