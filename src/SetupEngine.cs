@@ -71,17 +71,17 @@ namespace WraeclastKitSetup
             System.Collections.Generic.List<string> paths = new System.Collections.Generic.List<string>();
             if (!string.IsNullOrEmpty(options.ShortcutDir))
             {
-                paths.Add(System.IO.Path.Combine(Paths.Full(options.ShortcutDir), "StartMenu", "Wraeclast Kit.lnk"));
+                paths.Add(System.IO.Path.Combine(Paths.Full(options.ShortcutDir), "StartMenu", Const.ShortcutName));
                 if (includeDesktop)
-                    paths.Add(System.IO.Path.Combine(Paths.Full(options.ShortcutDir), "Desktop", "Wraeclast Kit.lnk"));
+                    paths.Add(System.IO.Path.Combine(Paths.Full(options.ShortcutDir), "Desktop", Const.ShortcutName));
             }
             else
             {
                 paths.Add(System.IO.Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Wraeclast Kit.lnk"));
+                    Environment.GetFolderPath(Environment.SpecialFolder.Programs), Const.ShortcutName));
                 if (includeDesktop)
                     paths.Add(System.IO.Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Wraeclast Kit.lnk"));
+                        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Const.ShortcutName));
             }
             return paths;
         }
@@ -94,7 +94,7 @@ namespace WraeclastKitSetup
             try
             {
                 using (Microsoft.Win32.RegistryKey key =
-                    Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\WraeclastKit"))
+                    Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Const.UninstallKey))
                     return key == null ? null : key.GetValue("InstallLocation") as string;
             }
             catch (Exception) { return null; }
@@ -106,11 +106,11 @@ namespace WraeclastKitSetup
             // Both paths are quoted so a target containing spaces stays a single argument.
             string cmd = "\"" + uninstaller + "\" --uninstall --target \"" + target + "\"";
             using (Microsoft.Win32.RegistryKey key =
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\WraeclastKit"))
+                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Const.UninstallKey))
             {
-                key.SetValue("DisplayName", "Wraeclast Kit");
+                key.SetValue("DisplayName", Const.DisplayName);
                 key.SetValue("DisplayVersion", version);
-                key.SetValue("Publisher", "Wraeclast Kit");
+                key.SetValue("Publisher", Const.Publisher);
                 key.SetValue("DisplayIcon", System.IO.Path.Combine(target, "WraeclastKit.exe") + ",0");
                 key.SetValue("InstallLocation", target);
                 key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));

@@ -125,7 +125,7 @@ namespace WraeclastKitSetup {
                     // The entry is dropped only when it names this target, so an entry for another
                     // install is kept. With false, a missing key doesn't throw.
                     if (registered != null && string.Equals(Paths.Full(registered), target, StringComparison.OrdinalIgnoreCase))
-                        Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\WraeclastKit", false);
+                        Registry.CurrentUser.DeleteSubKeyTree(Const.UninstallKey, false);
                 }
             } catch (Exception e) {
                 // Steps already done stay done. The user is told to close programs holding files

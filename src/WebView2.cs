@@ -7,8 +7,8 @@ namespace WraeclastKitSetup
     {
         private static readonly string[] Keys = new string[]
         {
-            @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}",
-            @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}",
+            @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\" + Const.WebView2Guid,
+            @"SOFTWARE\Microsoft\EdgeUpdate\Clients\" + Const.WebView2Guid,
         };
 
         public static bool Installed()
@@ -35,7 +35,7 @@ namespace WraeclastKitSetup
         {
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://go.microsoft.com/fwlink/p/?LinkId=2124703")
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Const.WebView2Url)
                 { UseShellExecute = true });
             }
             catch (Exception) { }
