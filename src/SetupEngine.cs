@@ -307,11 +307,11 @@ namespace WraeclastKitSetup
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             foreach (string dir in System.IO.Directory.GetDirectories(parent))
             {
-                string base_ = System.IO.Path.GetFileName(dir);
-                if (!rx.IsMatch(base_)) continue;
+                string folderName = System.IO.Path.GetFileName(dir);
+                if (!rx.IsMatch(folderName)) continue;
                 // A "-old" folder is an install Swap moved aside. If the target is gone and the
                 // folder looks like Kit, it is moved back instead of deleted, or kept if that fails.
-                if (base_.EndsWith("-old", StringComparison.OrdinalIgnoreCase) &&
+                if (folderName.EndsWith("-old", StringComparison.OrdinalIgnoreCase) &&
                     !System.IO.Directory.Exists(target) && Paths.LooksLikeKit(dir))
                 {
                     try { System.IO.Directory.Move(dir, target); Log.Write("Restored previous install from " + dir); continue; }

@@ -71,7 +71,7 @@ namespace WraeclastKitSetup {
         CancellationTokenSource cancel;
         bool busy, done, closeAfterCancel;
         string installedTarget;
-        int lastUi;
+        int lastUpdate;
         /// <summary>
         /// Stays 1 unless an install succeeds, so closing early reports failure.
         /// </summary>
@@ -184,12 +184,12 @@ namespace WraeclastKitSetup {
         }
 
         void OnProgress(Phase phase, long done, long total, double speed) {
-            int ui = Environment.TickCount;
+            int now = Environment.TickCount;
             // Updates are throttled to one per 100 ms. The manifest, finish and final (done >=
             // total) updates always get through. The int subtraction still gives the right gap
             // when TickCount wraps.
-            if (phase != Phase.Manifest && phase != Phase.Finish && done < total && ui - lastUi < 100) return;
-            lastUi = ui;
+            if (phase != Phase.Manifest && phase != Phase.Finish && done < total && now - lastUpdate < 100) return;
+            lastUpdate = now;
             bool online = options.Zip == null;
             int percent;
             string text;
