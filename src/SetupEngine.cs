@@ -26,8 +26,7 @@ namespace WraeclastKitSetup
         public static void CreateShortcut(string lnk, string exe, string workingDir)
         {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(lnk));
-            Type t = Type.GetTypeFromProgID("WScript.Shell", true);
-            object shell = Activator.CreateInstance(t);
+            object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
             try
             {
                 object link = Call(shell, "CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, lnk);
@@ -47,8 +46,7 @@ namespace WraeclastKitSetup
 
         public static string ShortcutTarget(string lnk)
         {
-            Type t = Type.GetTypeFromProgID("WScript.Shell", true);
-            object shell = Activator.CreateInstance(t);
+            object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
             try
             {
                 object link = Call(shell, "CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, lnk);
@@ -271,9 +269,7 @@ namespace WraeclastKitSetup
             if (Shortcuts)
             {
                 string exe = System.IO.Path.Combine(dest, "WraeclastKit.exe");
-                Options o = new Options();
-                o.ShortcutDir = ShortcutDir;
-                foreach (string lnk in Shell.ShortcutPaths(o, Desktop))
+                foreach (string lnk in Shell.ShortcutPaths(new Options { ShortcutDir = ShortcutDir }, Desktop))
                 {
                     // A failed shortcut is logged and does not fail the install.
                     try { Shell.CreateShortcut(lnk, exe, dest); Log.Write("Shortcut " + lnk); }
@@ -327,11 +323,7 @@ namespace WraeclastKitSetup
         private static void RequireSpace(string folder, long needed)
         {
             long free;
-            try
-            {
-                System.IO.DriveInfo d = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(Paths.Full(folder)));
-                free = d.AvailableFreeSpace;
-            }
+            try { free = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(Paths.Full(folder))).AvailableFreeSpace; }
             catch (Exception) { return; }
             // The shortfall is shown as whole MB plus one, so being 1.5 MB short shows 2.
             if (free < needed)
