@@ -64,9 +64,9 @@ namespace WraeclastKitSetup
         /// non-empty ShortcutDir redirects both into its StartMenu and Desktop subfolders instead
         /// of the user's real folders.
         /// </summary>
-        public static System.Collections.Generic.List<string> ShortcutPaths(Options options, bool includeDesktop)
+        public static List<string> ShortcutPaths(Options options, bool includeDesktop)
         {
-            System.Collections.Generic.List<string> paths = new System.Collections.Generic.List<string>();
+            List<string> paths = new List<string>();
             if (!string.IsNullOrEmpty(options.ShortcutDir))
             {
                 paths.Add(System.IO.Path.Combine(Paths.Full(options.ShortcutDir), "StartMenu", Const.ShortcutName));
@@ -339,7 +339,7 @@ namespace WraeclastKitSetup
         /// level that is not an object becomes InvalidDataException, which Extract maps to its
         /// generic archive error.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<string, object> ReadJson(
+        private static Dictionary<string, object> ReadJson(
             System.IO.Compression.ZipArchiveEntry entry, int limit)
         {
             if (entry.Length > limit)
@@ -350,8 +350,8 @@ namespace WraeclastKitSetup
                     new System.Web.Script.Serialization.JavaScriptSerializer();
                 // Size is already bounded by limit, so the serializer's own cap is lifted.
                 js.MaxJsonLength = int.MaxValue;
-                System.Collections.Generic.Dictionary<string, object> d =
-                    js.DeserializeObject(r.ReadToEnd()) as System.Collections.Generic.Dictionary<string, object>;
+                Dictionary<string, object> d =
+                    js.DeserializeObject(r.ReadToEnd()) as Dictionary<string, object>;
                 if (d == null) throw new System.IO.InvalidDataException(entry.FullName + " is not a JSON object");
                 return d;
             }
@@ -424,7 +424,7 @@ namespace WraeclastKitSetup
                 throw bad;
 
             Dictionary<string, string> hashes = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (System.Collections.Generic.KeyValuePair<string, object> kv in
+            foreach (KeyValuePair<string, object> kv in
                      ReadJson(entries["sha256.json"], 4 * 1024 * 1024))
             {
                 string h = kv.Value as string;
@@ -444,7 +444,7 @@ namespace WraeclastKitSetup
 
             long done = 0;
             byte[] buffer = new byte[1 << 20];
-            foreach (System.Collections.Generic.KeyValuePair<string, System.IO.Compression.ZipArchiveEntry> item in entries)
+            foreach (KeyValuePair<string, System.IO.Compression.ZipArchiveEntry> item in entries)
             {
                 cancel.ThrowIfCancellationRequested();
                 string path = System.IO.Path.Combine(staging, item.Key.Replace('/', System.IO.Path.DirectorySeparatorChar));
