@@ -227,7 +227,7 @@ namespace WraeclastKitSetup
                     Release rel = Net.FetchManifest(cancel);
                     Log.Write("Manifest: " + rel.Version + " " + rel.Size + " " + rel.Url);
                     // Temp space needed is the archive size plus 64 MB headroom.
-                    RequireSpace(System.IO.Path.GetTempPath(), rel.Size + 64L * 1024 * 1024);
+                    RequireSpace(System.IO.Path.GetTempPath(), rel.Size + 64 * Const.Mb);
                     string tmp = System.IO.Path.Combine(
                         System.IO.Path.GetTempPath(),
                         "WraeclastKit-Setup-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".zip");
@@ -439,7 +439,7 @@ namespace WraeclastKitSetup
                 throw bad;
 
             // Staging shares the target's drive, so total plus 100 MB headroom is checked there.
-            RequireSpace(System.IO.Path.GetDirectoryName(target), total + 100L * 1024 * 1024);
+            RequireSpace(System.IO.Path.GetDirectoryName(target), total + 100 * Const.Mb);
             System.IO.Directory.CreateDirectory(staging);
 
             long done = 0;
