@@ -30,7 +30,7 @@ namespace WraeclastKitSetup {
 
     static class Dialogs {
         // Centered on the owner when there is one, so it never appears half-off or behind the setup window.
-        public static bool Ask(System.Windows.Forms.IWin32Window owner, string text, string yes, string no) {
+        public static bool Ask(IWin32Window owner, string text, string yes, string no) {
             using (Form f = new Form()) {
                 f.Text = "Wraeclast Kit"; f.Font = SystemFonts.MessageBoxFont;
                 f.FormBorderStyle = FormBorderStyle.FixedDialog; f.MinimizeBox = f.MaximizeBox = false;
